@@ -171,6 +171,7 @@ namespace obaframework
             StreamResourceInfo xmlStream = Application.GetResourceStream(new Uri("agentconfiguration.xml", UriKind.Relative));
 
             int numitems = cdin.LoadConfiguration(xmlStream.Stream);
+            rc = numitems > 0;
 
             if (CObaWfEtwLogging.Instance() != null)
             {
