@@ -39,12 +39,7 @@ namespace ObaFramework.Tests
 
         protected static void WriteConfiguration(params string[] entries)
         {
-            WriteFile("<ServiceAgentConfiguration>" + string.Concat(entries) + "</ServiceAgentConfiguration>");
-        }
-
-        protected static void WriteFile(string content)
-        {
-            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "agentconfiguration.xml"), content);
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "agentconfiguration.xml"), "<ServiceAgentConfiguration>" + string.Concat(entries) + "</ServiceAgentConfiguration>");
         }
     }
 }

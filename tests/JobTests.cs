@@ -4,7 +4,6 @@ using obaframework;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;

@@ -51,13 +51,13 @@ namespace ObaFramework.Tests
         }
 
         [Theory]
-        [InlineData("<ServiceAgentConfiguration>" + "<Oba Assemblyname=\"ObaFramework.Tests\" Typename=\"ObaFramework.Tests.FirstOba\" ObaType=\"Scheduled\" />" + "</ServiceAgentConfiguration>")]
-        [InlineData("<ServiceAgentConfiguration>" + "<Oba Assemblyname=\"ObaFramework.Tests\" Typename=\"ObaFramework.Tests.FirstOba\" ObaType=\"Sometimes\" />" + "</ServiceAgentConfiguration>")]
-        [InlineData("<ServiceAgentConfiguration>" + "<Oba Assemblyname=\"ObaFramework.Tests\" Typename=\"ObaFramework.Tests.FirstOba\" ObaType=\"RunOnce\"><RunIfRegKeyExist RegistryKey=\"" + TestKey + "\" /></Oba>" + "</ServiceAgentConfiguration>")]
-        [InlineData("<ServiceAgentConfiguration><Oba")]
-        public void EntriesThatCannotBeReadOrScheduledAreNotCollected(string file)
+        [InlineData("Scheduled", "")]
+        [InlineData("Sometimes", "")]
+        [InlineData("RunOnce", "<RunIfRegKeyExist RegistryKey=\"" + TestKey + "\" />")]
+        [InlineData("RunOnce", "<Schedule")]
+        public void EntriesThatCannotBeReadOrScheduledAreNotCollected(string obaType, string conditions)
         {
-            WriteFile(file);
+            WriteConfiguration(Entry("FirstOba", obaType, conditions));
 
             Assert.False(new ObaFrameworkAgent().ValidateTest(0));
         }
