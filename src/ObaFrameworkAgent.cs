@@ -1064,7 +1064,8 @@ namespace obaframework
                     }
                 }
                 // Every collected entry across all four lists is counted here, and each
-                // ObaCallBackHandler call lowers this total by one.
+                // ObaCallBackHandler call lowers this total by one, also the one that
+                // ObaWillNotCallBack makes for an entry that is skipped or fails.
                 totalobainit = this.listAlwaysOn.Count + this.listRunOnce.Count + this.listScheduled.Count + this.listNetTriggered.Count;
 
                 this.ProcessRunOnceObas();
@@ -1526,6 +1527,7 @@ namespace obaframework
                         {
                             CObaWfEtwLogging.Instance().ObaInfo("bwRunOnce_DoWork skip NoRestartAfterCrash:" + psoba.AssemblyName);
                         }
+                        this.ObaWillNotCallBack(false);
                         continue;
                     }
                     Assembly assemb = Assembly.Load(psoba.AssemblyName);
@@ -1559,7 +1561,8 @@ namespace obaframework
                         {
                             CObaWfEtwLogging.Instance().ObaError("bwRunOnce_DoWork: exception creating " + psoba.ClassTypeName + " instance:" + ex.ToString());
                         }
-                        break;
+                        this.ObaWillNotCallBack(false);
+                        continue;
 
                     }
                 
@@ -1575,6 +1578,7 @@ namespace obaframework
                         {
                             CObaWfEtwLogging.Instance().ObaInfo("bwRunOnce_DoWork invoking the method " + emethodname);
                         }
+                        bool counted = false;
                         try
                         {
                             EventInfo ei = onbType.GetEvent("ObaCallBackEvent");
@@ -1591,7 +1595,7 @@ namespace obaframework
                                 // ObaCallBackHandler must stay public. CreateDelegate throws when
                                 // the OBA's event type is not compatible with its (object,
                                 // EventArgs) signature, and the catch below then skips both the
-                                // count and the invocation.
+                                // count and the invocation, and releases the OBA.
                                 MethodInfo miHandler = typeof(ObaFrameworkAgent).GetMethod("ObaCallBackHandler");
                                 Delegate d = Delegate.CreateDelegate(et, this, miHandler);
                                 ei.AddEventHandler(obj, d);
@@ -1603,6 +1607,7 @@ namespace obaframework
                             // early.
                             obacountMutex.WaitOne();
                             obaCount++;
+                            counted = true;
                             if (CObaWfEtwLogging.Instance() != null)
                             {
                                 CObaWfEtwLogging.Instance().ObaInfo("bwRunOnce_DoWork: count value is  " + obaCount);
@@ -1623,6 +1628,7 @@ namespace obaframework
                             {
                                 CObaWfEtwLogging.Instance().ObaInfo("bwRunOnce_DoWork exception invoking the method " + emethodname + ":" + exc.ToString());
                             }
+                            this.ObaWillNotCallBack(counted);
                         }
                         method = null;
                     }
@@ -1632,6 +1638,7 @@ namespace obaframework
                         {
                             CObaWfEtwLogging.Instance().ObaInfo("bwRunOnce_DoWork Could not find the method " + emethodname + " in " + psoba.ClassTypeName);
                         }
+                        this.ObaWillNotCallBack(false);
                     }
                     obj = null;
                     assemb = null;
@@ -1693,6 +1700,7 @@ namespace obaframework
                             {
                                 CObaWfEtwLogging.Instance().ObaInfo("ProcessScheduledObas skip NoRestartAfterCrash:" + sob.AssemblyName);
                             }
+                            this.ObaWillNotCallBack(false);
                             continue;
                         }
                         ScheduledObaWorker obw = new ScheduledObaWorker(sob, this);
@@ -1757,6 +1765,7 @@ namespace obaframework
                                 {
                                     CObaWfEtwLogging.Instance().ObaInfo("ProcessAlwaysOnObas skip NoRestartAfterCrash:" + pob.AssemblyName);
                                 }
+                                this.ObaWillNotCallBack(false);
                                 continue;
                             }
 
@@ -1843,6 +1852,7 @@ namespace obaframework
                         CObaWfEtwLogging.Instance().ObaInfo("aobw_DoWork: invoking the method " + emethodname + " in " + wpr.oba.ClassTypeName);
                     }
 
+                    bool counted = false;
                     try
                     {
                         EventInfo ei = onbType.GetEvent("ObaCallBackEvent");
@@ -1865,6 +1875,7 @@ namespace obaframework
                         // serialises the increments.
                         obacountMutex.WaitOne();
                         obaCount++;
+                        counted = true;
                         if (CObaWfEtwLogging.Instance() != null)
                         {
                             CObaWfEtwLogging.Instance().ObaInfo("aobw_DoWork: count value is  " + obaCount);
@@ -1890,6 +1901,7 @@ namespace obaframework
                         {
                             CObaWfEtwLogging.Instance().ObaInfo("aobw_DoWork: exception invoking the method " + wpr.oba.ClassTypeName + ":" + mexc.ToString());
                         }
+                        this.ObaWillNotCallBack(counted);
                     }
                     method = null;
                 }
@@ -1899,6 +1911,7 @@ namespace obaframework
                     {
                         CObaWfEtwLogging.Instance().ObaInfo("aobw_DoWork: did not method " + emethodname + " to call in " + wpr.oba.ClassTypeName);
                     }
+                    this.ObaWillNotCallBack(false);
                 }
                 obj = null;
                 assemb = null;
@@ -1914,6 +1927,7 @@ namespace obaframework
                 {
                     CObaWfEtwLogging.Instance().ObaInfo("Exception in aobw_DoWork:" + ex.ToString());
                 }
+                this.ObaWillNotCallBack(false);
             }
         }
         public void ObaCallBackHandler(object sender, EventArgs e)
@@ -1927,9 +1941,11 @@ namespace obaframework
             }
 
             obacountMutex.WaitOne();
-            // Each callback lowers both counters by one under the mutex.
+            // Each callback lowers both counters by one under the mutex, and reads them there, so
+            // that only the callback that brings both to zero completes.
             obaCount--;
             totalobainit--;
+            bool done = obaCount == 0 && totalobainit == 0;
             obacountMutex.ReleaseMutex();
 
             if (CObaWfEtwLogging.Instance() != null)
@@ -1942,7 +1958,7 @@ namespace obaframework
             // OBAs and one always-on OBA give totalobainit 3. Each invoke raises obaCount, to at
             // most 3, and each callback lowers both counters. After the third callback both are 0
             // and NotifyComplete runs.
-            if (obaCount == 0 && totalobainit == 0)
+            if (done)
             {
                 if (CObaWfEtwLogging.Instance() != null)
                 {
@@ -1960,6 +1976,22 @@ namespace obaframework
                 }
 
             }
+        }
+
+        /// <summary>
+        /// Stands for the callback of a counted OBA that will not call back: skipped after a crash,
+        /// not created, without its entry method, or failed in its invoke. counted tells whether
+        /// obaCount was raised for it; if not, it is raised here for ObaCallBackHandler to lower.
+        /// </summary>
+        public void ObaWillNotCallBack(bool counted)
+        {
+            if (!counted)
+            {
+                obacountMutex.WaitOne();
+                obaCount++;
+                obacountMutex.ReleaseMutex();
+            }
+            this.ObaCallBackHandler(this, EventArgs.Empty);
         }
 
         private void DoProcessNetworkTriggeredObas()

@@ -158,6 +158,7 @@ namespace obaframework
                     if (methodInfo != null)                             
                     {
                         if (CObaWfEtwLogging.Instance() != null) CObaWfEtwLogging.Instance().ObaInfo("RunScheduledOba got the method " + methodName + " of " + ctl.theSoba.AssemblyName);
+                        Boolean counted = false;
                         try
                         {
                             // The component's callback event is bound to the agent before OnBoot
@@ -173,7 +174,7 @@ namespace obaframework
                                 _event.AddEventHandler(classInstance, dd);
                             }
 
-                            ctl.ParentAgent.waitForObaCountResource();
+                            counted = ctl.ParentAgent.waitForObaCountResource();
                             if (CObaWfEtwLogging.Instance() != null) CObaWfEtwLogging.Instance().ObaInfo("RunScheduledOba : just before invoke method is called.");
                             methodInfo.Invoke(classInstance, null);
                         }
@@ -181,6 +182,7 @@ namespace obaframework
                         {
                             if (CObaWfEtwLogging.Instance() != null)
                                 CObaWfEtwLogging.Instance().ObaInfo("RunScheduledOba : exception in method" + methodName + " of " + ctl.theSoba.AssemblyName + ":" + e.ToString());
+                            ctl.ParentAgent.ObaWillNotCallBack(counted);
                         }
                         if (CObaWfEtwLogging.Instance() != null) CObaWfEtwLogging.Instance().ObaInfo("RunScheduledOba invoked the method; release the OBA");
                         methodInfo = null; 
@@ -188,6 +190,7 @@ namespace obaframework
                     else
                     {
                         if (CObaWfEtwLogging.Instance() != null) CObaWfEtwLogging.Instance().ObaError("RunScheduledOba did not get the method " + methodName + " of " + ctl.theSoba.AssemblyName);
+                        ctl.ParentAgent.ObaWillNotCallBack(false);
                     }
 
                     
@@ -216,6 +219,7 @@ namespace obaframework
                 if (CObaWfEtwLogging.Instance() != null) CObaWfEtwLogging.Instance().ObaInfo("RunScheduledOba exception:" + e.ToString());
                 // Covers failures between the wait and the normal release, such as a failed load.
                 if (obaResourceAquired) ctl.ParentAgent.ReleaseObaResource();
+                ctl.ParentAgent.ObaWillNotCallBack(false);
             }
         }
     }

@@ -40,17 +40,31 @@ namespace ObaFramework.Tests
         [Fact]
         public void RestartAfterCrashEntersThroughItsMethodAndSkipsNotRunAfterCrash()
         {
-            WriteConfiguration(Entry("SecondOba", "RunOnce", "<NotRunAfterCrash />"), Entry("FirstOba", "RunOnce"));
+            WriteConfiguration(Entry("SecondOba", "RunOnce", "<NotRunAfterCrash />"), Entry("NamedOba", "AlwaysOn", "<NotRunAfterCrash />"), Entry("SecondOba", "Scheduled", "<NotRunAfterCrash /><Schedule Due=\"0\" Period=\"0\" />"), Entry("FirstOba", "RunOnce"));
+            ObaFrameworkAgent agent = new ObaFrameworkAgent();
 
-            new ObaFrameworkAgent().RestartAfterUnexpectedTermination();
+            agent.RestartAfterUnexpectedTermination();
 
-            Assert.Equal(new[] { "FirstOba:ObaFwkOnRestartAfterUnexpectedTermination" }, RecordingOba.WaitForRecords(1, Timeout));
+            Assert.True(agent.WaitForNotifyComplete(Timeout));
+            Assert.Equal(new[] { "FirstOba:ObaFwkOnRestartAfterUnexpectedTermination" }, RecordingOba.Records());
         }
 
         [Fact]
         public void RestartAfterUpdateEntersThroughItsMethod()
         {
             WriteConfiguration(Entry("FirstOba", "RunOnce"));
+            ObaFrameworkAgent agent = new ObaFrameworkAgent();
+
+            agent.RestartAfterUpdate();
+
+            Assert.True(agent.WaitForNotifyComplete(Timeout));
+            Assert.Equal(new[] { "FirstOba:ObaFwkOnRestartAfterUpdate" }, RecordingOba.Records());
+        }
+
+        [Fact]
+        public void RestartCompletesWhenObasCannotBeCreatedOrTheirEntryMethodThrows()
+        {
+            WriteConfiguration(Entry("FirstOba", "RunOnce"), Entry("UncreatableOba", "RunOnce"), Entry("ThrowingOba", "AlwaysOn"), Entry("UncreatableOba", "Scheduled", "<Schedule Due=\"0\" Period=\"0\" />"), Entry("ThrowingOba", "Scheduled", "<Schedule Due=\"0\" Period=\"0\" />"));
             ObaFrameworkAgent agent = new ObaFrameworkAgent();
 
             agent.RestartAfterUpdate();

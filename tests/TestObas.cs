@@ -77,6 +77,22 @@ namespace ObaFramework.Tests
     {
     }
 
+    public class UncreatableOba : RecordingOba
+    {
+        public UncreatableOba()
+        {
+            throw new InvalidOperationException("not created");
+        }
+    }
+
+    public class ThrowingOba
+    {
+        public void ObaFwkOnRestartAfterUpdate()
+        {
+            throw new InvalidOperationException("failed before calling back");
+        }
+    }
+
     public class NamedOba : RecordingOba
     {
         public string Name()
