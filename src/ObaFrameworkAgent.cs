@@ -262,8 +262,7 @@ namespace obaframework
                     emethod = "Test";
                     break;
             }
-            MethodInfo method = null;
-            method = agt.GetMethod(emethod);
+            MethodInfo method = agt.GetMethod(emethod);
             mname = emethod;
             if (method != null)
             {
@@ -1276,8 +1275,7 @@ namespace obaframework
                     object obj = Activator.CreateInstance(onbType);
                     if (obj != null)
                     {
-                        MethodInfo method = null;
-                        method = onbType.GetMethod("Name");
+                        MethodInfo method = onbType.GetMethod("Name");
                         if (method != null)
                         {
                             // The OBA's public Name and Version methods must return string, or the
@@ -1566,12 +1564,11 @@ namespace obaframework
 
                     }
                 
-                    MethodInfo method = null;
                     string emethodname="Unknown";
                     // GetMethodInfo looks the entry method up by name among public methods, and
                     // Invoke passes no arguments. The entry method must therefore be public and
                     // parameterless.
-                    method = obaAgent.GetMethodInfo(onbType, ref emethodname);
+                    MethodInfo method = obaAgent.GetMethodInfo(onbType, ref emethodname);
                     if (method != null)
                     {
                         if (CObaWfEtwLogging.Instance() != null)
@@ -1843,8 +1840,7 @@ namespace obaframework
                 }
 
                 string emethodname = "Unknown";
-                MethodInfo method = null;
-                    method = wpr.parent.GetMethodInfo(onbType, ref emethodname);
+                MethodInfo method = wpr.parent.GetMethodInfo(onbType, ref emethodname);
                 if (method != null)
                 {
                     if (CObaWfEtwLogging.Instance() != null)
