@@ -10,7 +10,7 @@ using Xunit;
 
 namespace ObaFramework.Tests
 {
-    public class JobTests : AgentTestBase
+    public class ObaFrameworkAgentTests : AgentTestBase
     {
         private const int Timeout = 20000;
 
